@@ -16,7 +16,7 @@ sealed class ProviderFactory(WidgetProvider provider) : IClassFactory {
         var p = MarshalInspectable<IWidgetProvider>.FromManaged(provider);
         // QueryInterface adds the caller's reference. The reference from FromManaged is released
         // either way.
-        try { return Marshal.QueryInterface(p, in iid, out instance); }
+        try { return Marshal.QueryInterface(p, ref iid, out instance); }
         finally { Marshal.Release(p); }
     }
     /// <summary>

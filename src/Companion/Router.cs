@@ -65,8 +65,8 @@ static class Router {
 
     private static void Shell(string target) {
         // A target with no handler throws Win32Exception. It is ignored, so the click then does
-        // nothing.
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true }); }
+        // nothing. Mono's shell-execute cannot open a URL, so under Mono xdg-open gets the target.
+        try { System.Diagnostics.Process.Start(Type.GetType("Mono.Runtime") is null ? new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true } : new System.Diagnostics.ProcessStartInfo("xdg-open") { ArgumentList = { target } }); }
         catch (System.ComponentModel.Win32Exception) { }
     }
 

@@ -41,6 +41,9 @@ internal sealed class SettingsForm : Form
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
         Controls.Add(content);
+        // Forces handle creation, so InvokeRequired holds for change events from other threads
+        // before the form shows; without a handle they would build the form on their own thread.
+        _ = Handle;
         helper.Changed += Refresh;
         updater.Changed += Refresh;
         // The helper and updater outlive this form, so the handlers are removed to stop them
@@ -133,7 +136,7 @@ internal sealed class SettingsForm : Form
         else
         {
             content.Controls.Add(Note(Localization.L("settings.connectHint")));
-            var origin = new TextBox { Name = "origin", Width = 320, PlaceholderText = "https://", AccessibleName = Localization.L("settings.origin") };
+            var origin = new TextBox { Name = "origin", Width = 320, AccessibleName = Localization.L("settings.origin") };
             var code = new TextBox { Width = 320, UseSystemPasswordChar = true, AccessibleName = Localization.L("settings.code") };
             content.Controls.Add(new Label { Text = Localization.L("settings.origin"), AutoSize = true });
             content.Controls.Add(origin);

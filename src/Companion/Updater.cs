@@ -27,7 +27,8 @@ sealed class Updater
         Failed
     }
 
-    public const string Server = "https://download.example";
+    /// <summary>The update server: the setting updateServer, when set, names another.</summary>
+    public static string Server => Settings.Get("updateServer") ?? "https://download.example";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
 
     record Asset(string Platform, string Channel, bool Primary,
@@ -169,12 +170,12 @@ sealed class Updater
             Directory.CreateDirectory(dir);
 
             var setup = Path.Combine(dir, "setup.exe");
-            await using (var src = await Http.GetStreamAsync(Server + f.Asset.Url))
-            await using (var dst = File.Create(setup)) await src.CopyToAsync(dst);
+            using (var src = await Http.GetStreamAsync(Server + f.Asset.Url))
+            using (var dst = File.Create(setup)) await src.CopyToAsync(dst);
 
             // Check the installer itself against the catalogue. The package
             // inside is covered by its own signature when it installs.
-            await using (var read = File.OpenRead(setup))
+            using (var read = File.OpenRead(setup))
             {
                 // The length is checked before hashing, and both digests are lowercased. This way
                 // the catalogue may list the hex in either case.
