@@ -3,33 +3,25 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using Companion;
 using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 [assembly: TestCollectionOrderer("LastCollection", "Companion.Tests")]
 
-/// <summary>
-/// Runs the collection named Last after the others: it quits and restarts Main, and under Mono a
-/// second Main in one process gets no async continuations on its UI thread.
-/// </summary>
+// Runs the collection "Last" last: under Mono, a second Main in one process gets no async continuations.
 public sealed class LastCollection : ITestCollectionOrderer
 {
-    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
-        collections.OrderBy(c => c.DisplayName == "Last");
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) => collections.OrderBy(c => c.DisplayName == "Last");
 }
 
-/// <summary>
-/// The program as Main starts it, in this process, with its folders, scheme handlers and servers
-/// in a temporary folder. Handlers and the browser append what they open to Opened.
-/// </summary>
+// The program as Main runs it, in this process, its folders in a temporary one. Scheme handlers
+// and the browser append what they open to the file "opened" there.
 static class App
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "companion-tests-" + Guid.NewGuid().ToString("N"));
-    public static readonly string Data = Path.Combine(Root, "data");
-    public static readonly string Board = Path.Combine(Data, "WidgetBoard");
-    public static readonly string Opened = Path.Combine(Root, "opened");
+    public static readonly string Data = Path.Combine(Root, "data"), Board = Path.Combine(Data, "WidgetBoard");
+    private static readonly string Opened = Path.Combine(Root, "opened");
     public static readonly Server Web = new();
     public static SettingsForm? Onboarding;
     private static Thread? main;
@@ -37,17 +29,16 @@ static class App
     static App()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Directory.CreateDirectory(Path.Combine(Data, "applications"));
-        File.WriteAllText(Path.Combine(Root, "record"), $"#!/bin/sh\necho \"$1\" >> {Opened}\n");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+        Environment.SetEnvironmentVariable("BROWSER", Root + "/record");
+        Directory.CreateDirectory(Data + "/applications");
+        File.WriteAllText(Root + "/record", $"#!/bin/sh\necho \"$1\" >> {Opened}\n");
         Process.Start("chmod", $"+x {Root}/record")!.WaitForExit();
-        Environment.SetEnvironmentVariable("BROWSER", Path.Combine(Root, "record"));
         Settings.Set("updateServer", Web.Origin);
         Tasks(7, 2);
     }
 
     public static Helper Helper => Get<Helper>("helper");
-    public static Updater Updater => Get<Updater>("updater");
     public static SettingsForm? Window => Get<SettingsForm?>("settings");
 
     public static void Start()
@@ -58,11 +49,10 @@ static class App
         main.SetApartmentState(ApartmentState.STA);
         main.Start();
         Wait(() => Get<NotifyIcon?>("tray") is { Visible: true } && Helper.Running);
-        // Runs once the message loop does, after Main has handled its own activation.
+        // Ui runs once the message loop does, after Main has handled its own activation.
         if (Ui(() => first)) Onboarding = Window;
     }
 
-    /// <summary>Quit from the tray menu; Main returns.</summary>
     public static void Quit()
     {
         Click("Quit");
@@ -71,7 +61,7 @@ static class App
 
     public static T Get<T>(string field) => (T)typeof(Program).GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 
-    public static T Ui<T>(Func<T> read) => (T)Get<Control>("ui").Invoke(read);
+    public static T Ui<T>(Func<T> run) => (T)Get<Control>("ui").Invoke(run);
 
     public static void Wait(Func<bool> condition, int milliseconds = 10000)
     {
@@ -79,25 +69,23 @@ static class App
             if (DateTime.UtcNow > until) throw new TimeoutException();
     }
 
-    public static string[] Menu() => Ui(() => Get<NotifyIcon>("tray").ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
+    public static ToolStripItem[] Menu() => Ui(() => Get<NotifyIcon>("tray").ContextMenuStrip.Items.Cast<ToolStripItem>().ToArray());
 
-    public static ToolStripItem Item(string text) => Ui(() => Get<NotifyIcon>("tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text));
+    public static string Status() => Menu()[0].Text;
 
-    public static void Click(string menuItem) => Ui(() => { Item(menuItem).PerformClick(); return 0; });
+    public static void Click(string item) => Ui(() => { Menu().First(i => i.Text == item).PerformClick(); return 0; });
 
-    /// <summary>The settings window's controls of a type, opened from the tray if need be.</summary>
+    // The settings window's controls of a type, the window opened from the tray if need be.
     public static T[] Controls<T>() where T : Control
     {
         if (Window is not { IsDisposed: false }) Click("Settings");
         return Ui(() => Descendants(Window!).OfType<T>().ToArray());
     }
 
-    private static IEnumerable<Control> Descendants(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
+    private static IEnumerable<Control> Descendants(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 
     public static void Press(string button) => Ui(() => { Controls<Button>().First(b => b.Text == button).PerformClick(); return 0; });
 
-    /// <summary>Types an origin and code into the settings window and presses Connect.</summary>
     public static void Submit(string origin, string code)
     {
         Ui(() => Controls<TextBox>()[0].Text = origin);
@@ -105,7 +93,7 @@ static class App
         Press("Connect");
     }
 
-    /// <summary>Connected to Web, and synced with what it serves now.</summary>
+    // Connected to Web through the settings window, and synced with what it serves now.
     public static void Connect()
     {
         Start();
@@ -118,51 +106,50 @@ static class App
     {
         Start();
         _ = Helper.Request("disconnect");
-        Wait(() => !Helper.Status.Authenticated && Ui(() => Controls<TextBox>().Length) == 2);
+        Wait(() => !Helper.Status.Authenticated && Controls<TextBox>().Length == 2);
     }
 
-    /// <summary>Serves a workspace with open and completed tasks, open ones last.</summary>
-    public static void Tasks(int open, int done) =>
-        Web.Put("/tasks.json", System.Text.Json.JsonSerializer.Serialize(Enumerable.Range(0, open + done)
-            .Select(i => new { id = $"task-{i:D2}-0123456789abcdef", title = $"Task {i}", completed = i < done })));
+    // Serves a workspace's tasks, the completed ones first.
+    public static void Tasks(int open, int done) => Web.Put("/tasks.json", System.Text.Json.JsonSerializer.Serialize(
+        Enumerable.Range(0, open + done).Select(i => new { id = $"task-{i:D2}-0123456789abcdef", title = $"Task {i}", completed = i < done })));
 
-    /// <summary>Runs a scheme's handler: what it opens goes to Opened.</summary>
-    public static void Register(string scheme)
+    // Makes the recorder the handler of a scheme, or with register false, none.
+    public static void Handle(string scheme, bool register = true)
     {
-        File.WriteAllText(Path.Combine(Data, "applications", scheme + ".desktop"),
-            $"[Desktop Entry]\nType=Application\nName={scheme}\nExec={Root}/record %u\nMimeType=x-scheme-handler/{scheme};\n");
+        var file = $"{Data}/applications/{scheme}.desktop";
+        File.Delete(file);
+        if (!register) return;
+        File.WriteAllText(file, $"[Desktop Entry]\nType=Application\nName=r\nExec={Root}/record %u\nMimeType=x-scheme-handler/{scheme};\n");
         Process.Start("xdg-mime", $"default {scheme}.desktop x-scheme-handler/{scheme}")!.WaitForExit();
     }
 
-    public static void Unregister(string scheme) => File.Delete(Path.Combine(Data, "applications", scheme + ".desktop"));
-
-    /// <summary>The next target opened by a handler or the browser.</summary>
-    public static string NextOpened()
+    // Takes the next target that a handler or the browser opened.
+    public static string Next()
     {
         Wait(() => File.Exists(Opened) && File.ReadAllText(Opened).Contains('\n'));
-        var line = File.ReadAllLines(Opened)[0];
-        File.WriteAllLines(Opened, File.ReadAllLines(Opened).Skip(1));
-        return line;
+        var lines = File.ReadAllLines(Opened);
+        File.WriteAllLines(Opened, lines.Skip(1));
+        return lines[0];
     }
 
-    /// <summary>Launches Companion.exe with a URI while the program runs here.</summary>
-    public static void Open(string uri)
-    {
-        using var second = Launch(uri);
-        Assert.True(second.WaitForExit(10000));
-        Assert.Equal(0, second.ExitCode);
-    }
-
-    /// <summary>Runs Companion.exe with mono, as a user launches it.</summary>
+    // Launches Companion.exe as a user does; with temp, with folders of its own.
     public static Process Launch(string argument, string? temp = null)
     {
         var start = new ProcessStartInfo("mono", $"\"{Path.GetDirectoryName(typeof(Program).Assembly.Location)}/Companion.exe\" \"{argument}\"") { UseShellExecute = false };
         if (temp is not null) start.EnvironmentVariables["TMPDIR"] = start.EnvironmentVariables["XDG_DATA_HOME"] = start.EnvironmentVariables["XDG_CONFIG_HOME"] = temp;
         return Process.Start(start)!;
     }
+
+    // A second launch while the program runs here: it exits at once.
+    public static void Open(string uri)
+    {
+        using var second = Launch(uri);
+        Assert.True(second.WaitForExit(10000));
+        Assert.Equal(0, second.ExitCode);
+    }
 }
 
-/// <summary>An HTTP server on this machine; a null file breaks off mid-response.</summary>
+// An HTTP server on this machine; a null body breaks off mid-response.
 sealed class Server
 {
     private readonly ConcurrentDictionary<string, byte[]?> files = new();
@@ -181,7 +168,7 @@ sealed class Server
 
     public string Origin { get; }
 
-    public void Put(string path, string text) => files[path] = Encoding.UTF8.GetBytes(text);
+    public void Put(string path, string text) => files[path] = System.Text.Encoding.UTF8.GetBytes(text);
 
     public void Put(string path, byte[]? body) => files[path] = body;
 

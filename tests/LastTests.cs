@@ -15,7 +15,7 @@ public class LastTests
         Assert.False(App.Helper.Running);
 
         App.Start();
-        App.Wait(() => App.Menu()[0] == "Connected: 7 open tasks");
+        App.Wait(() => App.Status() == "Connected: 7 open tasks");
         Assert.Same(window, App.Window);
     }
 }

@@ -22,9 +22,9 @@ public class ProgramTests
         Assert.Equal("1", Settings.Get("onboarded"));
         Assert.True(Registered());
         var menu = App.Menu();
-        Assert.False(App.Item(menu[0]).Enabled);
-        Assert.Equal(["", "Open", "Add task", "Sync now", ""], menu.Skip(1).Take(5));
-        Assert.Equal(["Check for updates", "Settings", "", "Quit"], menu.Skip(menu.Length - 4));
+        Assert.False(menu[0].Enabled);
+        Assert.Equal(["", "Open", "Add task", "Sync now", ""], menu.Skip(1).Take(5).Select(i => i.Text));
+        Assert.Equal(["Check for updates", "Settings", "", "Quit"], menu.Skip(menu.Length - 4).Select(i => i.Text));
     }
 
     [Fact]
@@ -41,9 +41,9 @@ public class ProgramTests
     {
         App.Start();
         App.Ui(() => App.Controls<ComboBox>()[0].SelectedIndex = 2);
-        App.Wait(() => App.Menu().Contains("Quitter") && App.Controls<Label>().Any(l => l.Text == "Espace de travail"));
+        App.Wait(() => App.Menu().Any(i => i.Text == "Quitter") && App.Controls<Label>().Any(l => l.Text == "Espace de travail"));
         Assert.Equal("fr", Localization.Language);
         App.Ui(() => App.Controls<ComboBox>()[0].SelectedIndex = 1);
-        App.Wait(() => App.Menu().Contains("Quit"));
+        App.Wait(() => App.Menu().Any(i => i.Text == "Quit"));
     }
 }

@@ -5,29 +5,23 @@ using System.Text.Json;
 
 namespace Companion;
 
-/// <summary>
-/// What the helper last reported. Tasks counts the open tasks; LastSuccessAt is in Unix ms.
-/// </summary>
+/// <summary>What the helper last reported: Tasks counts open tasks, LastSuccessAt is Unix ms.</summary>
 sealed record HelperStatus(bool Authenticated = false, bool Busy = false, string? Error = null,
     int Tasks = 0, string? Origin = null, long LastSuccessAt = 0);
 
 /// <summary>An error reply from the helper, or a request while it is not running.</summary>
 sealed class HelperException(string message) : Exception(message);
 
-/// <summary>
-/// Runs the sync helper program from the program's own folder and talks to it in JSON lines: requests
-/// on its input, replies and status lines on its output.
-/// </summary>
+/// <summary>Runs the sync helper program and talks to it in JSON lines on its input and output.</summary>
 sealed class Helper
 {
-    /// <summary>Where the helper writes snapshot.json and reads toggles.json.</summary>
     public static string WidgetDirectory => Path.Combine(Settings.Folder, "Widgets");
 
     private readonly ConcurrentDictionary<int, TaskCompletionSource<string?>> pending = new();
     private Process? process;
     private int next;
 
-    /// <summary>Raised for each status line and when the helper exits, on the reading thread.</summary>
+    /// <summary>Raised, off the UI thread, for each status line and when the helper exits.</summary>
     public event Action? Changed;
 
     public HelperStatus Status { get; private set; } = new();
@@ -56,7 +50,7 @@ sealed class Helper
         new Thread(() => Read(started)) { IsBackground = true }.Start();
     }
 
-    /// <summary>Closes the helper's input, which ends it, and kills it if it lingers.</summary>
+    /// <summary>Closes the helper's input, which ends it.</summary>
     public void Stop()
     {
         if (process is not { } running) return;
@@ -68,7 +62,6 @@ sealed class Helper
         catch (Exception error) when (error is IOException or InvalidOperationException or Win32Exception) { }
     }
 
-    /// <summary>Sends a request and waits for its reply; an error reply throws HelperException.</summary>
     public async Task Request(string method, Dictionary<string, string>? parameters = null)
     {
         if (process is not { HasExited: false } running) throw new HelperException(Localization.L("status.stopped"));
@@ -91,7 +84,6 @@ sealed class Helper
         if (await reply.Task is { } error) throw new HelperException(error);
     }
 
-    /// <summary>Request, with HelperException swallowed.</summary>
     public async Task SafeRequest(string method, Dictionary<string, string>? parameters = null)
     {
         try
@@ -119,10 +111,8 @@ sealed class Helper
                     reply.SetResult(root.TryGetProperty("error", out var error) ? error.GetString() ?? "" : null);
                 }
             }
-            // A line that is neither a status nor a reply is ignored.
             catch (Exception error) when (error is JsonException or InvalidOperationException or FormatException) { }
         }
-        // Requests still waiting fail once the helper is gone.
         started.WaitForExit();
         foreach (var id in pending.Keys)
         {

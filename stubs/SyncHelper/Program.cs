@@ -1,9 +1,6 @@
-// Stand-in for the sync helper program, which is not part of this repository. It speaks the
-// helper contract of PLAN.md: JSON-line requests on its input (connect, disconnect, sync, locale),
-// replies and status lines on its output. It fetches <origin>/tasks.json with the access code as a
-// bearer token, writes snapshot.json into the widget folder (its one argument), applies the toggles
-// that toggles.json there asks for and keeps them across fetches, and remembers its connection in
-// helper.json there. It ends when its input closes.
+// Stand-in for the sync helper program: JSON-line requests on its input, replies and status lines
+// on its output. It fetches <origin>/tasks.json with the code as a bearer token, and in the widget
+// folder (its argument) writes snapshot.json, applies toggles.json and remembers its connection.
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;

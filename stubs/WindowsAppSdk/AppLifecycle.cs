@@ -1,8 +1,6 @@
-// Stand-in for the Windows App SDK's app lifecycle and WinRT's activation types, not Windows'
-// code. A first command-line argument that is an absolute URI is a Protocol activation, else a
-// Launch. The first live process to ask for a key owns it (a file in the temp folder naming its
-// process id); a later one redirects its activation to the owner as a file in a mailbox folder,
-// which the owner raises as Activated off the UI thread.
+// Stand-in for the Windows App SDK's app lifecycle and WinRT's activation types. The first live
+// process to ask for a key owns it (a file in the temp folder names it); a later one hands its
+// activation to the owner as a file in a mailbox folder, raised there as Activated.
 using System.Diagnostics;
 
 namespace Microsoft.Windows.AppLifecycle

@@ -1,6 +1,5 @@
-// Stand-in for the WinRT package, deployment and marshalling APIs that the program calls, not
-// Windows' code. The package is the program's assembly (Manifest below): its version is the
-// package's. AddPackageAsync copies the package into a Packages folder under LocalApplicationData.
+// Stand-in for the WinRT package, deployment and marshalling APIs. The package is the program's
+// assembly; AddPackageAsync copies a package into a Packages folder under LocalApplicationData.
 using System.Reflection;
 using System.Runtime.InteropServices;
 

@@ -1,9 +1,6 @@
-// Stand-in for the Windows App SDK's widget provider API and the Widget Board, not Windows' code.
-// The board is a folder WidgetBoard under LocalApplicationData: a file <id>.json {"size":"Medium"}
-// is a pinned widget; a file in actions/ {"widget":…,"verb":…,"data":…} is a click. While the
-// program runs, the board polls the folder and calls the provider as Windows does: CoGetClassObject
-// for the provider's CLSID, then IClassFactory::CreateInstance through its vtable. UpdateWidget
-// writes the card to cards/<id>.json.
+// Stand-in for the Windows App SDK's widget provider API and the Widget Board: a folder in which
+// <id>.json {"size":"Medium"} is a pinned widget, actions/*.json a click, cards/<id>.json a card.
+// The board reaches the provider as Windows does: CoGetClassObject, then IClassFactory through its vtable.
 using System.Runtime.InteropServices;
 using System.Text.Json;
 

@@ -1,5 +1,4 @@
-/* Stand-in for the Windows DLLs the program calls (ole32, shlwapi, kernel32, the App SDK
- * runtime). Mono maps them here through Companion.exe.config; this is not Windows' code. */
+/* Stand-in for the Windows DLLs the program calls; Mono maps them here through Companion.exe.config. */
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
