@@ -62,6 +62,7 @@ public class WorkspaceTests
     [Fact]
     public void PluralsFollowTheLanguage()
     {
+        App.Start();
         Assert.Equal(["Connected: 0 open tasks", "Connected: 1 open task"], new[] { 0, 1 }.Select(n => Localization.Plural("status.connected", n)));
         Localization.Language = "fr";
         try
