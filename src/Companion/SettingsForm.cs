@@ -84,8 +84,13 @@ internal sealed class SettingsForm : Form
         Build();
     }
 
-    private static Label Heading(string text) =>
-        new() { Text = text, AutoSize = true, Font = new Font(SystemFonts.MessageBoxFont, FontStyle.Bold), Margin = new Padding(0, 12, 0, 4) };
+    private static Label Heading(string text)
+    {
+        var heading = new Label { Text = text, AutoSize = true, Font = new Font(SystemFonts.MessageBoxFont, FontStyle.Bold), Margin = new Padding(0, 12, 0, 4) };
+        // A label does not dispose a font it is given, so the bold font goes with its heading.
+        heading.Disposed += (_, _) => heading.Font.Dispose();
+        return heading;
+    }
 
     private static Label Note(string text) =>
         new() { Text = text, AutoSize = true, MaximumSize = new Size(420, 0), ForeColor = SystemColors.GrayText };
@@ -114,7 +119,13 @@ internal sealed class SettingsForm : Form
         // Layout is batched so the panel is laid out once after all controls are added, not once
         // per Add.
         content.SuspendLayout();
+        // Clear only detaches the old controls, so they are disposed to free their handles.
+        var old = content.Controls.Cast<Control>().ToArray();
         content.Controls.Clear();
+        foreach (var control in old)
+        {
+            control.Dispose();
+        }
 
         // --- Workspace ---
         content.Controls.Add(Heading(Localization.L("settings.workspace")));
