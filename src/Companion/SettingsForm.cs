@@ -70,7 +70,7 @@ internal sealed class SettingsForm : Form
         // Re-enters on the UI thread, because controls may only be touched there.
         if (InvokeRequired)
         {
-            BeginInvoke((Action)Refresh);
+            BeginInvoke(Refresh);
             return;
         }
 

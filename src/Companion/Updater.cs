@@ -105,7 +105,7 @@ sealed class Updater
             var catalogue = await Http.GetFromJsonAsync<Catalogue>(
                 Server + ProductBuild.AppcastPath,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            Settings.Set("updateCheckedAt", (double)now);
+            Settings.Set("updateCheckedAt", now);
 
             // The newest release that carries this product's package. A release
             // with nothing of ours in it is skipped.
@@ -149,7 +149,7 @@ sealed class Updater
     {
         if (AvailableVersion == null) return;
         Settings.Set("updateSnoozedVersion", AvailableVersion);
-        Settings.Set("updateSnoozedUntil", (double)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 86_400));
+        Settings.Set("updateSnoozedUntil", DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 86_400);
         Set(State.Idle);
     }
 
